@@ -41,9 +41,8 @@ class Tg2rScriptReloader
                 ReloadScripts(arg);
             }
 
-            // With zero or one argument, every .lua file is also reloaded after any filtered
-            // reload. This means a single pattern still triggers a full reload.
-            if (args.Length <= 1)
+            // With no argument, every .lua file is reloaded.
+            if (args.Length == 0)
             {
                 ReloadScripts("*.lua");
             }

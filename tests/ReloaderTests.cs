@@ -57,13 +57,14 @@ public class ReloaderTests
     }
 
     [Fact]
-    public void OnePatternIsFollowedByEveryLuaFile()
+    public void NoPatternReloadsEveryLuaFileAndOnePatternOnlyItsMatches()
     {
-        var (datagrams, _) = Run("H*.lua");
+        var (datagrams, _) = Run();
+        var paths = datagrams.Skip(3).SkipLast(3).Select(ScriptPath);
+        Assert.Equal(new[] { "scripts/main.lua", "scripts/sub/helper.lua" }, paths.Order());
 
-        var paths = datagrams.Skip(3).SkipLast(3).Select(ScriptPath).ToList();
-        Assert.Equal("scripts/sub/helper.lua", paths[0]);
-        Assert.Equal(new[] { "scripts/main.lua", "scripts/sub/helper.lua" }, paths.Skip(1).Order());
+        (datagrams, _) = Run("H*.lua");
+        Assert.Equal(new[] { "scripts/sub/helper.lua" }, datagrams.Skip(3).SkipLast(3).Select(ScriptPath));
     }
 
     [Fact]
